@@ -404,9 +404,9 @@ internal sealed class NovaTvJsBridge(MainActivity activity, TvPlaybackCoordinato
                     Reply(envelope.Id, true);
                     break;
                 case "previewMute":
-                    // The flag must be the JSON string "true"; a JSON boolean true reads as false
-                    // here.
-                    _playback.PreviewMute(GetString(envelope.Args, "on") == "true");
+                    // The flag is on as a JSON boolean true or the JSON string "true".
+                    _playback.PreviewMute(GetString(envelope.Args, "on") == "true"
+                        || (envelope.Args.ValueKind == JsonValueKind.Object && envelope.Args.TryGetProperty("on", out var on) && on.ValueKind == JsonValueKind.True));
                     Reply(envelope.Id, true);
                     break;
                 case "previewHide":
@@ -414,7 +414,7 @@ internal sealed class NovaTvJsBridge(MainActivity activity, TvPlaybackCoordinato
                     Reply(envelope.Id, true);
                     break;
                 case "identity.getOrCreate":
-                    Reply(envelope.Id, true, SecureDeviceStorage.GetOrCreate(_activity));
+                    Reply(envelope.Id, true, JsonSerializer.Serialize(TvDeviceIdentityProvider.Get(), JsonDefaults.Options));
                     break;
                 default:
                     Reply(envelope.Id, false, "unsupported_bridge_command");

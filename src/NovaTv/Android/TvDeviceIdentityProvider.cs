@@ -77,7 +77,7 @@ internal static class TvDeviceIdentityProvider {
         var osVersion = Build.VERSION.Release ?? "Unknown";
         var sdk = (int)Build.VERSION.SdkInt;
         var versionLabel = $"Android {osVersion} (SDK {sdk})";
-        // The device name is passed as both the name and the model.
+        // The name is "Manufacturer Model"; the model field carries the model alone.
         return new TvDeviceIdentity(
             installationId,
             publicKey,
@@ -86,7 +86,7 @@ internal static class TvDeviceIdentityProvider {
             hardwareBacked,
             securityLevel,
             deviceName,
-            deviceName,
+            model,
             versionLabel);
     }
 

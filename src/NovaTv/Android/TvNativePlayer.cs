@@ -2,6 +2,7 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Views;
+using Android.Widget;
 using System.Linq;
 using AndroidX.Media3.Common;
 using AndroidX.Media3.ExoPlayer;
@@ -102,6 +103,7 @@ internal sealed class TvNativePlayer : IDisposable {
         });
     }
     public void Close() {
+        ReleasePrepared();
         if (!_open) {
             return;
         }
@@ -126,11 +128,79 @@ internal sealed class TvNativePlayer : IDisposable {
             _sourceIndex = 0;
         });
     }
+    /// <summary>
+    /// A null rectangle fills the screen; show makes the view visible when a player is open.
+    /// </summary>
+    public void SetLayout((int Left, int Top, int Width, int Height)? rect, bool show = false) {
+        _activity.RunOnUiThread(() => {
+            _view.LayoutParameters = rect is { } r
+                ? new FrameLayout.LayoutParams(r.Width, r.Height) { LeftMargin = r.Left, TopMargin = r.Top }
+                : new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
+            if (show && _open) _view.Visibility = ViewStates.Visible;
+        });
+    }
+    public void SetVolume(float volume) {
+        _activity.RunOnUiThread(() => {
+            _volume = volume;
+            if (_player is not null) _player.Volume = volume;
+        });
+    }
+    public void Hide() {
+        _activity.RunOnUiThread(() => _view.Visibility = ViewStates.Gone);
+    }
+    /// <summary>
+    /// A second player is prepared paused while the current one goes on playing; the task completes
+    /// once it is prepared on the UI thread.
+    /// </summary>
+    public Task PrepareAsync(string url) {
+        ReleasePrepared();
+        var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _activity.RunOnUiThread(() => {
+            try {
+                var player = new SimpleExoPlayer.Builder(_activity).Build();
+                player.Volume = _volume;
+                player.AddMediaItem(MediaItem.FromUri(url));
+                player.Prepare();
+                _prepared = new PreparedPlayer(player, url);
+                completion.TrySetResult();
+            } catch (Exception exception) { completion.TrySetException(exception); }
+        });
+        return completion.Task;
+    }
+    /// <summary>
+    /// The prepared player takes the view and plays, monitored like an opened one; the player it
+    /// replaces is stopped and released. Throws main_not_prepared when nothing is prepared.
+    /// </summary>
+    public void SwapToPrepared() {
+        var prepared = Interlocked.Exchange(ref _prepared, null) ?? throw new InvalidOperationException("main_not_prepared");
+        _activity.RunOnUiThread(() => {
+            try { _player?.Stop(); } catch { }
+            try { _player?.Release(); } catch { }
+            _player = prepared.Player;
+            _view.Player = _player;
+            _sources = new[] { prepared.Url };
+            _sourceIndex = 0;
+            _publicId = prepared.Url;
+            _errorReported = false;
+            _open = true;
+            _view.Visibility = ViewStates.Visible;
+            _player.PlayWhenReady = true;
+            _monitor.Change(0, 500);
+            _notify(new { action = "player-opened", publicId = _publicId });
+        });
+    }
+    private void ReleasePrepared() {
+        var prepared = Interlocked.Exchange(ref _prepared, null);
+        if (prepared is not null) {
+            _activity.RunOnUiThread(() => { try { prepared.Player.Release(); } catch { } });
+        }
+    }
     private void EnsurePlayer() {
         if (_player is not null) {
             return;
         }
         _player = new SimpleExoPlayer.Builder(_activity).Build();
+        _player.Volume = _volume;
         _view.Player = _player;
     }
     private void SeekBy(long deltaMs) {
@@ -227,6 +297,7 @@ internal sealed class TvNativePlayer : IDisposable {
         }
         _disposed = true;
         _monitor.Dispose();
+        ReleasePrepared();
         try { _view.Player = null; } catch { }
         try { _player?.Stop(); } catch { }
         try { _player?.ClearMediaItems(); } catch { }
@@ -250,4 +321,7 @@ internal sealed class TvNativePlayer : IDisposable {
     private int _sourceIndex;
     private string _publicId = "";
     private IReadOnlyList<string> _sources = Array.Empty<string>();
+    private float _volume = 1;
+    private PreparedPlayer? _prepared;
+    private sealed record PreparedPlayer(IPlayer Player, string Url);
 }

@@ -16,6 +16,8 @@ internal sealed class TvPlaybackCoordinator : IDisposable {
     private readonly SemaphoreSlim _gate;
     private readonly object _cancelSync;
     private CancellationTokenSource? _activeResolution;
+    private (int Left, int Top, int Width, int Height)? _previewLayout;
+    private float _volume = 1;
 
     public TvPlaybackCoordinator(TvNativePlayer player, Action<object> notify) {
         _player = player;
@@ -83,6 +85,68 @@ internal sealed class TvPlaybackCoordinator : IDisposable {
         CancelResolution();
         _player.Close();
     }
+
+    public Task LoadMainAsync(string uri, CancellationToken cancellationToken = default) {
+        var url = TrustedUrl(uri);
+        _player.SetLayout(null);
+        return _player.OpenAsync(new[] { url }, url, cancellationToken);
+    }
+
+    /// <summary>
+    /// Opens in the view at its current layout, the committed preview rectangle if there is one.
+    /// </summary>
+    public Task LoadPromoAsync(string uri, CancellationToken cancellationToken = default) {
+        var url = TrustedUrl(uri);
+        return _player.OpenAsync(new[] { url }, url, cancellationToken);
+    }
+
+    public Task PrepareMainAsync(string uri) => _player.PrepareAsync(TrustedUrl(uri));
+
+    public void SwapToMain() {
+        _player.SwapToPrepared();
+        _player.SetLayout(null);
+    }
+
+    public void Pause() => Control("pause");
+
+    public void Play() => Control("play");
+
+    public void Stop() => Control("stop");
+
+    public void SeekTo(long positionMs) => Control("seekto", positionMs);
+
+    public void StopPlayback() => Close();
+
+    /// <summary>
+    /// The volume is clamped to 0..1 and remembered, so unmuting the preview restores it.
+    /// </summary>
+    public void SetVolumeFraction(float volume) {
+        _volume = Math.Clamp(volume, 0f, 1f);
+        _player.SetVolume(_volume);
+    }
+
+    public void PreviewSetLayout(double left, double top, double width, double height) {
+        _previewLayout = ((int)Math.Round(left), (int)Math.Round(top), (int)Math.Round(width), (int)Math.Round(height));
+    }
+
+    public void PreviewCommitLayout() => _player.SetLayout(_previewLayout, show: true);
+
+    public void PreviewPlay() => Control("play");
+
+    public void PreviewPause() => Control("pause");
+
+    public void PreviewMute(bool on) => _player.SetVolume(on ? 0f : _volume);
+
+    /// <summary>
+    /// The player stays open, paused behind the hidden view.
+    /// </summary>
+    public void PreviewHide() {
+        Control("pause");
+        _player.Hide();
+    }
+
+    private static string TrustedUrl(string uri) =>
+        TvPlaybackContract.TryNormalizeTrustedMediaUrl(uri, out var url) ? url : throw new InvalidOperationException("untrusted_media_url");
 
     private void CancelResolution() {
         lock (_cancelSync) {
