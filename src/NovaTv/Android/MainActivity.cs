@@ -340,6 +340,10 @@ internal sealed class NovaTvJsBridge(MainActivity activity, TvPlaybackCoordinato
         {
             switch (envelope.Command)
             {
+                case "play":
+                    await _playback.PlayAsync(GetString(envelope.Args, "publicId"), GetString(envelope.Args, "contentType"), cancellationToken: default).ConfigureAwait(false);
+                    Reply(envelope.Id, true);
+                    break;
                 case "playMain":
                     await _playback.LoadMainAsync(GetString(envelope.Args, "uri"), cancellationToken: default).ConfigureAwait(false);
                     Reply(envelope.Id, true);

@@ -58,6 +58,7 @@ internal sealed class TvPlaybackCoordinator : IDisposable {
             if (urls.Count == 0) {
                 throw new InvalidOperationException("playback_unavailable");
             }
+            _player.SetLayout(null);
             await _player.OpenAsync(urls, publicId, linked.Token).ConfigureAwait(false);
         } finally {
             lock (_cancelSync) {
