@@ -36,8 +36,6 @@ namespace Android.Views
     {
         private readonly List<View> _children = new();
 
-        public int ChildCount => _children.Count;
-
         public void AddView(View child) => _children.Add(child);
         public View? GetChildAt(int index) => _children.ElementAtOrDefault(index);
 
@@ -70,7 +68,7 @@ namespace Android.Views
 
     public enum Keycode
     {
-        Back = 4, DpadUp = 19, DpadDown = 20, DpadLeft = 21, DpadRight = 22, DpadCenter = 23, VolumeUp = 24, VolumeDown = 25,
+        Back = 4, DpadUp = 19, DpadDown = 20, DpadLeft = 21, DpadRight = 22, DpadCenter = 23, VolumeUp = 24,
         Enter = 66, MediaPlayPause = 85, MediaRewind = 89, MediaFastForward = 90, MediaPlay = 126, MediaPause = 127
     }
 
