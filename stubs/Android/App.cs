@@ -20,9 +20,10 @@ namespace Android.App
         public ConfigChanges ConfigurationChanges { get; set; }
     }
 
-    public sealed class IntentFilterAttribute(string[] actions) : Attribute
+    public sealed class IntentFilterAttribute : Attribute
     {
-        public string[] Actions { get; } = actions;
+        public IntentFilterAttribute(string[] actions) { }
+
         public string[]? Categories { get; set; }
     }
 

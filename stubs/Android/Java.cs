@@ -154,11 +154,11 @@ namespace Java.Interop
 
 namespace Android.Runtime
 {
-    public sealed class RegisterAttribute(string name) : Attribute
+    public sealed class RegisterAttribute : Attribute
     {
-        public RegisterAttribute(string name, string signature, string connector) : this(name) { }
+        public RegisterAttribute(string name) { }
+        public RegisterAttribute(string name, string signature, string connector) { }
 
-        public string Name { get; } = name;
         public bool DoNotGenerateAcw { get; set; }
     }
 
