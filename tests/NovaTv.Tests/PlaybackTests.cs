@@ -41,9 +41,11 @@ public sealed class PlaybackTests {
         Assert.True(Playing(tv.LastState()));
         tv.Post("4", "seekTo", new { positionMs = 30000.9 });
         Assert.InRange(tv.LastState().GetProperty("positionMs").GetInt64(), 30000, 30400);
-        tv.Post("5", "setVolume", new { volume = 0.5 });
+        Assert.True(tv.Post("5", "seekTo", new { positionMs = "30000" }).GetProperty("ok").GetBoolean());
+        Assert.InRange(tv.LastState().GetProperty("positionMs").GetInt64(), 0, 400);
+        tv.Post("6", "setVolume", new { volume = 0.5 });
         Assert.Equal(0.5f, Looper.Run(() => tv.PlayerView.Player!.Volume));
-        tv.Post("6", "stop");
+        tv.Post("7", "stop");
         tv.WaitEvent("player-closed");
     }
 

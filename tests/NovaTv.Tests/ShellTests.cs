@@ -44,6 +44,7 @@ public sealed class ShellTests {
         Assert.True(Press(Keycode.DpadCenter, 1));
         Assert.True(Press(Keycode.DpadDown, 3));
         Assert.False(Press(Keycode.VolumeUp));
+        Assert.False(Press(Keycode.VolumeUp, 1));
         Looper.Run(tv.Activity.OnBackPressed);
         var actions = tv.Scripts().Where(script => script.StartsWith("window.NovaTvRemote"))
             .Select(script => JsonSerializer.Deserialize<string>(script[(script.IndexOf("native(") + 7)..^2]));

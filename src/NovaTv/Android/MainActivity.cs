@@ -175,14 +175,10 @@ public sealed class MainActivity : global::Android.App.Activity
             return base.DispatchKeyEvent(e);
         }
 
-        // Auto-repeat is swallowed for every key except the D-pad, so holding a direction scrolls
-        // while holding OK or Back fires once.
+        // Auto-repeat is swallowed for every mapped key except the D-pad, so holding a direction
+        // scrolls while holding OK or Back fires once.
         var repeat = e.RepeatCount > 0 &&
             !(e.KeyCode is Keycode.DpadUp or Keycode.DpadDown or Keycode.DpadLeft or Keycode.DpadRight);
-        if (repeat)
-        {
-            return true;
-        }
 
         var action = e.KeyCode switch
         {
@@ -203,6 +199,10 @@ public sealed class MainActivity : global::Android.App.Activity
         if (action.Length == 0)
         {
             return base.DispatchKeyEvent(e);
+        }
+        if (repeat)
+        {
+            return true;
         }
 
         DispatchRemoteToWeb(action);
@@ -453,6 +453,7 @@ internal sealed class NovaTvJsBridge(MainActivity activity, TvPlaybackCoordinato
     {
         return args.ValueKind == JsonValueKind.Object
             && args.TryGetProperty(name, out var value)
+            && value.ValueKind == JsonValueKind.Number
             && value.TryGetDouble(out var number)
             ? number
             : 0;
