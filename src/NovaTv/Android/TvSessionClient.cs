@@ -6,7 +6,7 @@ using System.Net.Http.Headers;
 namespace NovaTv.Android;
 
 internal sealed class TvSessionClient : IDisposable {
-    private readonly HttpClient _http = new() { BaseAddress = new Uri("https://control.streaming.example/"), Timeout = TimeSpan.FromSeconds(35) };
+    private readonly HttpClient _http = new() { BaseAddress = new Uri(TvPlaybackContract.ControlBaseUrl), Timeout = TimeSpan.FromSeconds(35) };
     private readonly SemaphoreSlim _gate = new(1, 1);
     private string _token = "";
     private long _expiresAt;
